@@ -105,17 +105,22 @@ namespace DorraRex
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                 });
                 installerProcess.WaitForExit();
+                int exitCode = installerProcess.ExitCode;
                 installerProcess.Close();
                 installerProcess.Dispose();
-                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
+                //0、1641、3010 为成功（后两者需要重启），其余为 Windows Installer 的错误代码
+                if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)
+                {
+                    throw new Win32Exception(exitCode);
+                }
 
                 try
                 {
                     DirectoryInfo dInfo = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer");
                     DirectorySecurity dSecurity = dInfo.GetAccessControl(AccessControlSections.All);
                     InheritanceFlags iFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                    FileSystemAccessRule rule = new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, iFlags, PropagationFlags.None, AccessControlType.Allow);
-                    FileSystemAccessRule rule1 = new FileSystemAccessRule("Users", FileSystemRights.FullControl, iFlags, PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule rule = new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule rule1 = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
                     dSecurity.ModifyAccessRule(AccessControlModification.Add, rule, out bool sussess);
                     dSecurity.ModifyAccessRule(AccessControlModification.Add, rule1, out bool sussess1);
                     dInfo.SetAccessControl(dSecurity);
@@ -167,6 +172,8 @@ namespace DorraRex
             }
             finally
             {
+                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
+
                 if (this.m_status != STATUS.SUCCESS)
                 {
                     sw.WriteLine(string.Format(@"{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now) + "：[π Touch Designer]安装失败！");
@@ -272,8 +279,14 @@ namespace DorraRex
                 });
 
                 uninstallerProcess.WaitForExit();
+                int exitCode = uninstallerProcess.ExitCode;
                 uninstallerProcess.Close();
                 uninstallerProcess.Dispose();
+                //0、1641、3010 为成功（后两者需要重启），其余为 Windows Installer 的错误代码
+                if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)
+                {
+                    throw new Win32Exception(exitCode);
+                }
 
                 try
                 {
