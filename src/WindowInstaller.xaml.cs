@@ -44,8 +44,8 @@ namespace DorraRex
                 Interval = TimeSpan.FromMilliseconds(10.0)
             };
 
-            bool bTwilight = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "π Touch Designer", "DrasaLiaStartup.exe"));
-            if (bTwilight)
+            bool bInstalled = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "π Touch Designer", "DrasaLiaStartup.exe"));
+            if (bInstalled)
             {
                 System.Windows.Media.ImageSource imgIcon = new BitmapImage(new Uri("uninstall.ico", UriKind.Relative));
                 this.Icon = imgIcon;
