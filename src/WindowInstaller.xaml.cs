@@ -119,10 +119,10 @@ namespace DorraRex
                     DirectoryInfo dInfo = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer");
                     DirectorySecurity dSecurity = dInfo.GetAccessControl(AccessControlSections.All);
                     InheritanceFlags iFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                    FileSystemAccessRule rule = new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
-                    FileSystemAccessRule rule1 = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
-                    dSecurity.ModifyAccessRule(AccessControlModification.Add, rule, out bool sussess);
-                    dSecurity.ModifyAccessRule(AccessControlModification.Add, rule1, out bool sussess1);
+                    FileSystemAccessRule everyoneRule = new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule usersRule = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
+                    dSecurity.ModifyAccessRule(AccessControlModification.Add, everyoneRule, out _);
+                    dSecurity.ModifyAccessRule(AccessControlModification.Add, usersRule, out _);
                     dInfo.SetAccessControl(dSecurity);
                 }
                 catch (Exception ex)
@@ -198,7 +198,7 @@ namespace DorraRex
 
             if (this.m_status != STATUS.FAIL && (this.m_status != STATUS.SUCCESS || this.currentSteps < this.maxSteps))
             {
-                this.currentMargin += this.stepMargin * (double)this.direction;
+                this.currentMargin += this.stepMargin * this.direction;
                 this.progressInstall.Margin = new Thickness(this.currentMargin, 1.0, 0.0, 1.5);
                 if (this.currentMargin >= this.maxMargin)
                 {
@@ -236,7 +236,7 @@ namespace DorraRex
 
         private void PanelInstall_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            this.m_status = STATUS.DOING; ;
+            this.m_status = STATUS.DOING;
             this.panelInstall.Visibility = Visibility.Hidden;
             this.panelDuringInstall.Visibility = Visibility.Visible;
             this.progressTimer.Start();
@@ -250,7 +250,7 @@ namespace DorraRex
 
         private void PanelUninstall_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            this.m_status = STATUS.DOING; ;
+            this.m_status = STATUS.DOING;
             this.panelUninstall.Visibility = Visibility.Hidden;
             this.panelDuringUninstall.Visibility = Visibility.Visible;
             this.progressTimer.Start();
@@ -348,7 +348,7 @@ namespace DorraRex
 
             if (this.m_status != STATUS.FAIL && (this.m_status != STATUS.SUCCESS || this.currentSteps < this.maxSteps))
             {
-                this.currentMargin += this.stepMargin * (double)this.direction;
+                this.currentMargin += this.stepMargin * this.direction;
                 this.progressUninstall.Margin = new Thickness(this.currentMargin, 1.0, 0.0, 1.5);
                 if (this.currentMargin >= this.maxMargin)
                 {
