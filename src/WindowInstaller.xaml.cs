@@ -39,7 +39,7 @@ namespace DorraRex
             this.imgCloseWindow.MouseLeftButtonDown += Button_MouseLeftButtonDown;
             this.imgCloseWindow.MouseLeftButtonUp += ImgCloseWindow_MouseLeftButtonUp;
 
-            this.progressTimer = new System.Windows.Threading.DispatcherTimer
+            this.progressTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(10.0)
             };
@@ -76,17 +76,17 @@ namespace DorraRex
 
         private void GridContainer_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            base.DragMove();
+            this.DragMove();
         }
 
         private void ImgCloseWindow_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            base.Close();
+            this.Close();
         }
 
         private void ImgMinWindow_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            base.WindowState = WindowState.Minimized;
+            this.WindowState = WindowState.Minimized;
         }
 
         private void Installing()
@@ -97,7 +97,7 @@ namespace DorraRex
             try
             {
                 //msiexec.exe引用Component-1.src，重命名，安装完毕，再重命名回来，避免每次重新安装的时候重复下载导致引用失败的情况
-                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("Component-1.src", "msiexec.exe"));
+                File.Move(this.msiExecFile, this.msiExecFile.Replace("Component-1.src", "msiexec.exe"));
                 this.msiExecFile = this.msiExecFile.Replace("Component-1.src", "msiexec.exe");
                 System.Diagnostics.Process installerProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(this.msiExecFile, "/i " + this.designMSI + " /qn")
                 {
@@ -116,7 +116,7 @@ namespace DorraRex
 
                 try
                 {
-                    DirectoryInfo dInfo = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer");
+                    DirectoryInfo dInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer");
                     DirectorySecurity dSecurity = dInfo.GetAccessControl(AccessControlSections.All);
                     InheritanceFlags iFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                     FileSystemAccessRule everyoneRule = new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, iFlags, PropagationFlags.None, AccessControlType.Allow);
@@ -146,11 +146,11 @@ namespace DorraRex
                     }
                     sw.WriteLine();
                 }
-                this.m_status = WindowInstaller.STATUS.SUCCESS;
+                this.m_status = STATUS.SUCCESS;
             }
             catch (Exception ex)
             {
-                this.m_status = WindowInstaller.STATUS.FAIL;
+                this.m_status = STATUS.FAIL;
                 sw.WriteLine(string.Format(@"{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now) + "：异常警告！");
                 if (ex.Message != null)
                 {
@@ -172,7 +172,7 @@ namespace DorraRex
             }
             finally
             {
-                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
+                File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
 
                 if (this.m_status != STATUS.SUCCESS)
                 {
@@ -191,7 +191,7 @@ namespace DorraRex
             if (this.m_status == STATUS.EXIT)
             {
                 this.progressTimer.Stop();
-                base.Close();
+                this.Close();
                 return;
             }
             this.currentSteps++;
@@ -228,7 +228,7 @@ namespace DorraRex
                 this.progressInstall.Margin = new Thickness(2.0, 1.0, 0.0, 1.5);
                 this.progressInstall.Width = 352;
 
-                this.m_status = WindowInstaller.STATUS.EXIT;
+                this.m_status = STATUS.EXIT;
                 this.progressTimer.Interval = TimeSpan.FromMilliseconds(1500.0);
                 this.progressTimer.Start();
             }
@@ -270,7 +270,7 @@ namespace DorraRex
             try
             {
                 //msiexec.exe引用Component-1.src，重命名，安装完毕，再重命名回来，避免每次重新安装的时候重复下载导致引用失败的情况
-                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("Component-1.src", "msiexec.exe"));
+                File.Move(this.msiExecFile, this.msiExecFile.Replace("Component-1.src", "msiexec.exe"));
                 this.msiExecFile = this.msiExecFile.Replace("Component-1.src", "msiexec.exe");
                 System.Diagnostics.Process uninstallerProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(this.msiExecFile, "/x {3A35A821-CD97-4F29-B4EB-C5C7F90388BC} /qn")
                 {
@@ -290,16 +290,16 @@ namespace DorraRex
 
                 try
                 {
-                    Directory.Delete(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer", true);
+                    Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\π Touch Designer", true);
                 }
                 catch
                 {
                 }
-                this.m_status = WindowInstaller.STATUS.SUCCESS;
+                this.m_status = STATUS.SUCCESS;
             }
             catch (Exception ex)
             {
-                this.m_status = WindowInstaller.STATUS.FAIL;
+                this.m_status = STATUS.FAIL;
                 sw.WriteLine(string.Format(@"{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now) + "：异常警告！");
                 if (ex.Message != null)
                 {
@@ -322,7 +322,7 @@ namespace DorraRex
             finally
             {
                 //msiexec.exe引用Component-1.src，重命名，卸载完毕，再重命名回来，避免每次重新安装的时候重复下载导致引用失败的情况
-                System.IO.File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
+                File.Move(this.msiExecFile, this.msiExecFile.Replace("msiexec.exe", "Component-1.src"));
 
                 if (this.m_status != STATUS.SUCCESS)
                 {
@@ -341,7 +341,7 @@ namespace DorraRex
             if (this.m_status == STATUS.EXIT)
             {
                 this.progressTimer.Stop();
-                base.Close();
+                this.Close();
                 return;
             }
             this.currentSteps++;
@@ -378,7 +378,7 @@ namespace DorraRex
                 this.progressUninstall.Margin = new Thickness(2.0, 1.0, 0.0, 1.5);
                 this.progressUninstall.Width = 352;
 
-                this.m_status = WindowInstaller.STATUS.EXIT;
+                this.m_status = STATUS.EXIT;
                 this.progressTimer.Interval = TimeSpan.FromMilliseconds(1500.0);
                 this.progressTimer.Start();
             }
@@ -389,11 +389,11 @@ namespace DorraRex
             e.Cancel = this.m_status == STATUS.DOING;
         }
 
-        private WindowInstaller.STATUS m_status = WindowInstaller.STATUS.READY;
+        private STATUS m_status = STATUS.READY;
         private string msiExecFile = @"Components\Component-1.src";
         private readonly string designMSI = @"Components\Component-2.src";
 
-        private readonly System.Windows.Threading.DispatcherTimer progressTimer;
+        private readonly DispatcherTimer progressTimer;
         private double currentMargin = 2.0;
         private readonly double minMargin = 2.0;
         private readonly double maxMargin = 254.0;
