@@ -225,7 +225,7 @@ namespace DorraRex
                     return;
                 }
                 this.labelDuringInstall.Content = "安装完成";
-                this.progressInstall.Margin = new Thickness(2.0, 1.0, 0.0, 1.5);
+                this.progressInstall.Margin = new Thickness(this.minMargin, 1.0, 0.0, 1.5);
                 this.progressInstall.Width = 352;
 
                 this.m_status = STATUS.EXIT;
@@ -375,7 +375,7 @@ namespace DorraRex
                     return;
                 }
                 this.labelDuringUninstall.Content = "卸载完成";
-                this.progressUninstall.Margin = new Thickness(2.0, 1.0, 0.0, 1.5);
+                this.progressUninstall.Margin = new Thickness(this.minMargin, 1.0, 0.0, 1.5);
                 this.progressUninstall.Width = 352;
 
                 this.m_status = STATUS.EXIT;
