@@ -402,7 +402,7 @@ namespace DorraRex
         private int currentSteps = 0;
         private readonly int maxSteps = 300;
 
-        private enum STATUS : int
+        private enum STATUS
         {
             READY = 0,
             DOING = 1,
