@@ -89,6 +89,15 @@ namespace DorraRex
             this.WindowState = WindowState.Minimized;
         }
 
+        //0、1641、3010 为成功（后两者需要重启），其余为 Windows Installer 的错误代码
+        private static void ThrowIfInstallerFailed(int exitCode)
+        {
+            if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)
+            {
+                throw new Win32Exception(exitCode);
+            }
+        }
+
         private void Installing()
         {
             StreamWriter sw = new StreamWriter("install-log.txt", false);
@@ -108,11 +117,7 @@ namespace DorraRex
                 int exitCode = installerProcess.ExitCode;
                 installerProcess.Close();
                 installerProcess.Dispose();
-                //0、1641、3010 为成功（后两者需要重启），其余为 Windows Installer 的错误代码
-                if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)
-                {
-                    throw new Win32Exception(exitCode);
-                }
+                ThrowIfInstallerFailed(exitCode);
 
                 try
                 {
@@ -282,11 +287,7 @@ namespace DorraRex
                 int exitCode = uninstallerProcess.ExitCode;
                 uninstallerProcess.Close();
                 uninstallerProcess.Dispose();
-                //0、1641、3010 为成功（后两者需要重启），其余为 Windows Installer 的错误代码
-                if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)
-                {
-                    throw new Win32Exception(exitCode);
-                }
+                ThrowIfInstallerFailed(exitCode);
 
                 try
                 {
